@@ -182,7 +182,7 @@ namespace Connexus
 		
 		public virtual void Draw(GameTime gameTime)
 		{
-			Sprites.Begin( SpriteBlendMode.AlphaBlend, SpriteSortMode.Immediate, SaveStateMode.SaveState );
+			Sprites.Begin( SpriteSortMode.Immediate, BlendState.AlphaBlend );
 			
 			DrawMenuBackground(MenuRect, Color.White);
 			
@@ -292,7 +292,7 @@ namespace Connexus
 		
 		private int MaxNumItems = 15;
 		
-		private List<MenuItem> Items;
+		public List<MenuItem> Items;
 		private MenuItem DefaultItem;
 		
 		public Menu PreviousMenu;
@@ -581,7 +581,7 @@ namespace Connexus
 		{
 			double time = gameTime.TotalGameTime.TotalSeconds;
 			
-			Sprites.Begin( SpriteBlendMode.AlphaBlend, SpriteSortMode.Immediate, SaveStateMode.SaveState );
+			Sprites.Begin( SpriteSortMode.Immediate, BlendState.AlphaBlend );
 			
 			Color color = Color.White;
 			Color unSelected = Color.Gray;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Microsoft.Xna.Framework.Storage;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using System.Threading;
@@ -198,18 +197,19 @@ namespace Connexus
 		
 		private int ThreadPlayerIndex;
 		private Thread DecideThread = null;
+		private Thread StaleThread = null;
 		/// <summary>
 		/// Process a single frame with the given logic.
 		/// </summary>
 		public void Decide(Logic logic, int player, ref int cursorX, ref int cursorY, out bool place, out bool rotateCW, out bool rotateCCW, out bool pass)
 		{
-			// Only one background decision runs at a time. A thread left over from another
-			// player's turn is aborted so its result is never applied to this player.
+			// Only one background decision is read at a time. A thread left over from another
+			// player's turn is left to finish on its own, and its result is never read.
 			if (player != ThreadPlayerIndex)
 			{
 				if (DecideThread != null)
 				{
-					DecideThread.Abort();
+					StaleThread = DecideThread;
 					DecideThread = null;
 				}
 			}
@@ -246,10 +246,17 @@ namespace Connexus
 						DecideThread = null;
 					}
 				}
+				else if (StaleThread != null && StaleThread.IsAlive)
+				{
+					// A controller never decides twice at once: the new decision waits for the
+					// left-over one to end.
+					place = false; rotateCW = false; rotateCCW = false; pass = false;
+				}
 				else
 				{ 
 					///// Thread doesn't exist, start it up
 					DecideThread = new Thread(PlayerControllers[ player - 1 ].Decide);
+					DecideThread.IsBackground = true;
 					DataCollector Data = DataCollector.Get();
 					if (Data.GetBool("HighThreadPriority"))
 						DecideThread.Priority = ThreadPriority.AboveNormal;
@@ -266,9 +273,9 @@ namespace Connexus
 					PlayerControllers[ player - 1 ].ThreadReturn.RotateCCW = false;
 					PlayerControllers[ player - 1 ].ThreadReturn.RotateCW = false;
 					DecideThread.Start();
-					// Busy-waits until the thread reports alive, so the IsAlive check on the next
+					// Busy-waits until the thread has started, so the IsAlive check on the next
 					// frame cannot mistake a thread that has not started yet for a finished one.
-					while(!DecideThread.IsAlive)
+					while(DecideThread.ThreadState == ThreadState.Unstarted)
 					{
 					}
 					// Remembered so a later call for a different player aborts this thread.
@@ -278,6 +285,104 @@ namespace Connexus
 			}
 		}
 		
+		/// <summary>
+		/// Runs the PlayerSelect menu, with the chooser menus as its sub-menus, for one frame.
+		/// </summary>
+		public EPlayerSelectResult UpdatePlayerSelect(GameTime gameTime, Logic logic)
+		{
+			SelectedItem = PlayerSelectMenu.Update(gameTime);
+			if (SelectedItem != null)
+			{
+				string action = SelectedItem.Actions[0];
+				string data = SelectedItem.Datas[0];
+				if (action == "ChooseType" || action == "ChooseName" || action == "ChooseColor")
+				{
+					SelectedPlayer = Convert.ToInt32(data);
+					DataCollector.Get().SetValue("EditPlayer", SelectedPlayer);
+					PlayerSelectMenu.SubMenu = action == "ChooseType" ? PlayerTypeMenu : action == "ChooseName" ? PlayerNameMenu : PlayerColorMenu;
+					PlayerSelectMenu.SubMenu.Reset();
+				}
+				else if (action == "SetParam")
+				{
+					// "PlayerType:Name" sets the controller of the slot held by EditPlayer.
+					logic.SetParam(data);
+					PlayerType[SelectedPlayer - 1] = data.Substring(data.IndexOf(':') + 1);
+					PlayerSelectMenu.SubMenu = null;
+				}
+				else if (action == "SetName")
+				{
+					PlayerName[SelectedPlayer - 1] = data;
+					PlayerSelectMenu.SubMenu = null;
+				}
+				else if (action == "SetColor")
+				{
+					PlayerColor[SelectedPlayer - 1] = data;
+					PlayerSelectMenu.SubMenu = null;
+				}
+				else if (action == "Break")
+				{
+					if (PlayerSelectMenu.SubMenu != null)
+					{
+						PlayerSelectMenu.SubMenu = null;
+					}
+					else
+					{
+						PlayerSelectMenu.Reset();
+						return EPlayerSelectResult.BACK;
+					}
+				}
+				else if (action == "Done")
+				{
+					if (StartPlayers(logic))
+					{
+						PlayerSelectMenu.Reset();
+						return EPlayerSelectResult.DONE;
+					}
+					SoundManager.Get().PlaySound("error2");
+				}
+			}
+
+			foreach (MenuItem item in PlayerSelectMenu.Items)
+			{
+				if (item.Actions[0] == "ChooseType")
+					item.Text = "Player " + item.Datas[0] + ": " + PlayerType[Convert.ToInt32(item.Datas[0]) - 1];
+				else if (item.Actions[0] == "ChooseName")
+					item.Text = PlayerName[Convert.ToInt32(item.Datas[0]) - 1];
+				else if (item.Actions[0] == "ChooseColor")
+					item.Text = PlayerColor[Convert.ToInt32(item.Datas[0]) - 1];
+			}
+			return EPlayerSelectResult.NOTHING;
+		}
+
+		/// <summary>
+		/// Moves the taken slots to the front, in order, and hands them to the game as players 1 to
+		/// n. Fewer than MinPlayerCount taken slots are refused.
+		/// </summary>
+		private bool StartPlayers(Logic logic)
+		{
+			int count = 0;
+			for (int i = 0; i < MaxPlayerCount; i++)
+			{
+				if (PlayerType[i] != "None")
+				{
+					string name = PlayerName[i], color = PlayerColor[i], type = PlayerType[i];
+					PlayerName[i] = PlayerName[count]; PlayerColor[i] = PlayerColor[count]; PlayerType[i] = PlayerType[count];
+					PlayerName[count] = name; PlayerColor[count] = color; PlayerType[count] = type;
+					count++;
+				}
+			}
+			if (count < MinPlayerCount)
+				return false;
+
+			for (int i = 0; i < count; i++)
+			{
+				SetPlayerType(i + 1, PlayerType[i]);
+				Renderer.Get().SetPlayerColor(i + 1, PlayerColor[i]);
+			}
+			logic.Load(new string[] { "Players" }, new string[] { count.ToString() });
+			return true;
+		}
+
 		public void Draw(GameTime time)
 		{
 			PlayerSelectMenu.Draw(time);

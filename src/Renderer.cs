@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Storage;
 
 namespace Connexus
 {
@@ -76,7 +75,6 @@ public class Renderer
 
     /* Position and render data */
     public bool CursorVisible = false;
-    VertexDeclaration CursorVertexDeclaration;
     BasicEffect CursorEffect;
     VertexPositionColor[][] CursorData;
     VertexPositionColor[, ,] PieceData;
@@ -98,7 +96,6 @@ public class Renderer
     //*****************************************/
 
     /* Position and render data */
-    VertexDeclaration TileVertexDeclaration;
     BasicEffect TileEffect;
     VertexPositionNormalTexture[] TileData;
     VertexPositionNormalTexture[] GlowData;
@@ -110,7 +107,6 @@ public class Renderer
     //*****************************************/
 
     /* Position and render data */
-    VertexDeclaration CreationVertexDeclaration;
     Effect ShapeShiftEffect;
     VertexPositionTexture[] CreationData;
     Texture2D[] CreationTextures;
@@ -177,7 +173,7 @@ public class Renderer
     float BlurAmount = 1f;
     Effect GaussianBlur;
     Effect Blur2;
-    ResolveTexture2D BackBuffer;
+    RenderTarget2D BackBuffer;
     RenderTarget2D Target1;
     RenderTarget2D Target2;
     RenderTarget2D MenuTarget;
@@ -380,8 +376,7 @@ public class Renderer
     private void InitCursor()
     {
         CursorVisible = true;
-        CursorVertexDeclaration = new VertexDeclaration(Device, VertexPositionColor.VertexElements);
-        CursorEffect = new BasicEffect(Device, null);
+        CursorEffect = new BasicEffect(Device);
         CursorEffect.LightingEnabled = false;
         CursorEffect.VertexColorEnabled = true;
         CursorEffect.EmissiveColor = Vector3.One;
@@ -503,8 +498,7 @@ public class Renderer
 
     private void InitTiles()
     {
-        TileVertexDeclaration = new VertexDeclaration(Device, VertexPositionNormalTexture.VertexElements);
-        TileEffect = new BasicEffect(Device, null);
+        TileEffect = new BasicEffect(Device);
         TileEffect.View = ViewMatrix;
         TileEffect.Projection = ProjMatrix;
         TileEffect.EmissiveColor = Vector3.One;
@@ -523,7 +517,6 @@ public class Renderer
         int cellCount = 0;
         CreateIndexBuffer(ref TileIndices, ref cellCount);
 
-        CreationVertexDeclaration = new VertexDeclaration(Device, VertexPositionTexture.VertexElements);
         CreationData = new VertexPositionTexture[4];
         CreationData[0].Position = new Vector3(-2.5f, 2.5f, 0);
         CreationData[0].TextureCoordinate = Vector2.UnitY;
@@ -547,9 +540,9 @@ public class Renderer
 
     private void InitModels()
     {
-        SuperEffect = new BasicEffect(Device, null);
-        CoreEffect = new BasicEffect(Device, null);
-        NodeEffect = new BasicEffect(Device, null);
+        SuperEffect = new BasicEffect(Device);
+        CoreEffect = new BasicEffect(Device);
+        NodeEffect = new BasicEffect(Device);
 
         /* Super node effect */
         SuperEffect.LightingEnabled = false;
@@ -585,7 +578,7 @@ public class Renderer
         NodeEffect.Projection = ProjMatrix;
 
         // Pin effect
-        PinEffect = (BasicEffect)NodeEffect.Clone(Device);
+        PinEffect = (BasicEffect)NodeEffect.Clone();
         PinEffect.DiffuseColor = Vector3.One * .5f;
 
         Matrix NodeScale = Matrix.CreateScale(.01f);
@@ -761,28 +754,34 @@ public class Renderer
         Target1 = new RenderTarget2D(Device,
             TargetWidth,
             TargetHeight,
-            1,
+            false,
             format,
+            DepthFormat.Depth24,
+            0,
             RenderTargetUsage.DiscardContents);
 
         Target2 = new RenderTarget2D(Device,
             TargetWidth,
             TargetHeight,
-            1,
+            false,
             format,
+            DepthFormat.Depth24,
+            0,
             RenderTargetUsage.DiscardContents);
 
-        BackBuffer = new ResolveTexture2D(Device,
+        BackBuffer = new RenderTarget2D(Device,
             pp.BackBufferWidth,
             pp.BackBufferHeight,
-            1,
-            format);
+            false,
+            format,
+            DepthFormat.Depth24);
 
         MenuTarget = new RenderTarget2D(Device,
             pp.BackBufferWidth,
             pp.BackBufferHeight,
-            1,
-            format);
+            false,
+            format,
+            DepthFormat.None);
 
         FullScreenRect = new Rectangle(0, 0, pp.BackBufferWidth, pp.BackBufferHeight);
         TargetRect = new Rectangle(0, 0, TargetWidth, TargetHeight);
@@ -1080,7 +1079,7 @@ public class Renderer
         if (DataCollector.Get().GetBool("LegacyGraphics"))
         {
             /* Sprite-based Renderer */
-            if (MainGame.GameState == MainGame.EGameState.IN_GAME ||
+            if (MainGame.GameState == MainGame.EGameState.PLAYING ||
                 MainGame.GameState == MainGame.EGameState.IN_GAME_MENU ||
                 MainGame.GameState == MainGame.EGameState.RESULTS)
             {
@@ -1104,7 +1103,7 @@ public class Renderer
         else
         {
             /* Model-based Renderer */
-            if (MainGame.GameState == MainGame.EGameState.IN_GAME ||
+            if (MainGame.GameState == MainGame.EGameState.PLAYING ||
                 MainGame.GameState == MainGame.EGameState.IN_GAME_MENU ||
                 MainGame.GameState == MainGame.EGameState.RESULTS)
             {
@@ -1120,6 +1119,7 @@ public class Renderer
                     // to black. If TimeLeft reaches zero, the division is by zero.
                     ClearColor = Utilities.Vec3ToColor(Vector3.One * (float)Math.Cos(Logic.TimeLeft * Math.PI * 2) / Logic.TimeLeft);
                 }
+                Device.SetRenderTarget(BackBuffer);
                 Device.Clear(ClearColor);
                 UpdateCamera(time);
                 DrawTiles(time, false);
@@ -1129,14 +1129,13 @@ public class Renderer
                 DrawNodeCreation(time, false);
                 DrawMenus(time, false, gameMenu, hud, MenuTarget, Target1);
 
-                // The normal scene is taken from the back buffer here, before the glow pass writes
-                // over the device, and is drawn back at full brightness later.
-                Device.ResolveBackBuffer(BackBuffer);
-                Device.SetRenderTarget(0, Target1);
+                // The normal scene is kept in BackBuffer, apart from the glow pass, and is drawn back
+                // at full brightness later.
+                Device.SetRenderTarget(Target1);
 
                 // The glow target is cleared to transparent black, so only what is drawn with glow
                 // set ends up blurred.
-                Device.Clear(ClearOptions.Target, Color.TransparentBlack, 1f, 0);
+                Device.Clear(ClearOptions.Target, Color.Transparent, 1f, 0);
                 DrawNodes(time, true); // powered nodes
                 DrawCreation(time, false);
                 DrawNodeCreation(time, true);
@@ -1158,18 +1157,18 @@ public class Renderer
                 {
                     DrawColor = Color.Black;
                 }
-                Device.SetRenderTarget(0, null);
+                Device.SetRenderTarget(null);
 
-                Sprites.Begin(SpriteBlendMode.None);
+                Sprites.Begin(SpriteSortMode.Deferred, BlendState.Opaque);
                 Sprites.Draw(BackBuffer, Vector2.Zero, DrawColor);
                 Sprites.End();
 
                 /* Draw blur data over the back buffer */
-                Sprites.Begin(SpriteBlendMode.Additive);
+                Sprites.Begin(SpriteSortMode.Deferred, BlendState.Additive);
                 // Target2 is drawn twice in additive mode, which doubles the bloom on top of the
                 // scene.
-                Sprites.Draw(Target2.GetTexture(), FullScreenRect, Color.White);
-                Sprites.Draw(Target2.GetTexture(), FullScreenRect, Color.White);
+                Sprites.Draw(Target2, FullScreenRect, Color.White);
+                Sprites.Draw(Target2, FullScreenRect, Color.White);
                 Sprites.End();
             }
         }
@@ -1178,6 +1177,7 @@ public class Renderer
             MainGame.GameState == MainGame.EGameState.PLAYER_SELECT)
         {
             ClearColor = Color.Black;
+            Device.SetRenderTarget(BackBuffer);
             Device.Clear(ClearColor);
 
             UpdateTitleCamera(time);
@@ -1186,8 +1186,7 @@ public class Renderer
             DrawTitle(time, false);
             DrawMenus(time, false, gameMenu, hud, MenuTarget, Target1);
 
-            Device.ResolveBackBuffer(BackBuffer);
-            Device.SetRenderTarget(0, Target1);
+            Device.SetRenderTarget(Target1);
 
             // Here the depth clears to 0, while in game it clears to 1f, so depth-tested title
             // models only draw where the depth test allows it.
@@ -1202,40 +1201,35 @@ public class Renderer
             DrawBlur(GaussianBlur, LargeOffsetX, Target2, Target1, false);
             DrawBlur(GaussianBlur, LargeOffsetY, Target1, Target2, false);
 
-            Device.SetRenderTarget(0, null);
+            Device.SetRenderTarget(null);
 
-            Sprites.Begin(SpriteBlendMode.None);
+            Sprites.Begin(SpriteSortMode.Deferred, BlendState.Opaque);
             Sprites.Draw(BackBuffer, Vector2.Zero, Color.White);
             Sprites.End();
 
-            Sprites.Begin(SpriteBlendMode.Additive);
-            Sprites.Draw(Target2.GetTexture(), FullScreenRect, Color.White);
-            Sprites.Draw(Target2.GetTexture(), FullScreenRect, Color.White);
+            Sprites.Begin(SpriteSortMode.Deferred, BlendState.Additive);
+            Sprites.Draw(Target2, FullScreenRect, Color.White);
+            Sprites.Draw(Target2, FullScreenRect, Color.White);
             Sprites.End();
         }
     }
 
     private void DrawBlur(Effect blurEffect, Vector2[] SampleOffset, RenderTarget2D oldTarget, RenderTarget2D newTarget, bool drawTwice)
     {
-        Device.SetRenderTarget(0, newTarget);
-        TargetTexture = oldTarget.GetTexture();
+        Device.SetRenderTarget(newTarget);
+        TargetTexture = oldTarget;
         // Only the colour target is cleared here, and the depth value is not used because blur
         // draws are plain sprites.
         Device.Clear(ClearOptions.Target, Color.Black, 0, 0);
         blurEffect.Parameters["SampleOffsets"].SetValue(SampleOffset);
-        // SpriteBatch is begun before the effect, so the effect's pixel shader replaces the sprite
-        // shader for every draw in this batch.
-        Sprites.Begin(SpriteBlendMode.Additive, SpriteSortMode.Deferred, SaveStateMode.None);
-        blurEffect.Begin();
-        blurEffect.CurrentTechnique.Passes[0].Begin();
+        // The effect's pixel shader replaces the sprite shader for every draw in this batch.
+        Sprites.Begin(SpriteSortMode.Deferred, BlendState.Additive, null, null, null, blurEffect);
         Sprites.Draw(TargetTexture, Vector2.Zero, Color.White);
         // Drawing twice in additive mode doubles the brightness of the source. The small blur
         // passes use this to push the glow up before the wide blur spreads it out.
         if (drawTwice)
             Sprites.Draw(TargetTexture, Vector2.Zero, Color.White);
         Sprites.End();
-        blurEffect.CurrentTechnique.Passes[0].End();
-        blurEffect.End();
     }
 
     private void DrawSprites(GameTime time)
@@ -1267,23 +1261,18 @@ public class Renderer
             /* Update cursor data for new frame */
             UpdateCursor(time);
 
-            Device.VertexDeclaration = CursorVertexDeclaration;
-            Device.RenderState.DepthBufferEnable = false;
-            Device.RenderState.DepthBufferWriteEnable = false;
+            Device.DepthStencilState = DepthStencilState.None;
 
             CursorEffect.View = ViewMatrix;
 
-            CursorEffect.Begin();
             foreach (EffectPass pass in CursorEffect.CurrentTechnique.Passes)
             {
-                pass.Begin();
+                pass.Apply();
                 for (int t = 0; t < TrailCount; ++t)
                 {
                     Device.DrawUserPrimitives(PrimitiveType.LineStrip, CursorData[t], 0, TrailVertexCount - 1);
                 }
-                pass.End();
             }
-            CursorEffect.End();
         }
     }
 
@@ -1291,15 +1280,12 @@ public class Renderer
     {
         int cellCount = GridWidth * GridHeight;
 
-        Device.VertexDeclaration = TileVertexDeclaration;
-
         TileEffect.View = ViewMatrix;
 
-        Device.RenderState.AlphaBlendEnable = glow;
-        TileEffect.Begin();
+        Device.BlendState = glow ? BlendState.AlphaBlend : BlendState.Opaque;
         foreach (EffectPass pass in TileEffect.CurrentTechnique.Passes)
         {
-            pass.Begin();
+            pass.Apply();
             if (glow)
             {
                 Device.DrawUserIndexedPrimitives(PrimitiveType.TriangleList, GlowData, 0, GridWidth * GridHeight * 4, TileIndices, 0, cellCount * 2);
@@ -1308,26 +1294,20 @@ public class Renderer
             {
                 Device.DrawUserIndexedPrimitives(PrimitiveType.TriangleList, TileData, 0, GridWidth * GridHeight * 4, TileIndices, 0, cellCount * 2);
             }
-            pass.End();
         }
-        TileEffect.End();
     }
 
     private void DrawCreation(GameTime time, bool glow)
     {
         float TimeSince = (float)time.TotalGameTime.TotalSeconds - LastCreationTime;
-        Device.VertexDeclaration = CreationVertexDeclaration;
         WorldViewProjection = CreationWorldMatrix * ViewMatrix * ProjMatrix;
         ShapeShiftEffect.Parameters["WorldViewProjection"].SetValue(WorldViewProjection);
         // Alpha rises from 0 with time since the last placement and is not clamped, so after
         // CreationDuration it goes above 1. Until the first placement, the quad sits far off the
         // board at translation 1000.
         ShapeShiftEffect.Parameters["Alpha"].SetValue(TimeSince / CreationDuration);
-        ShapeShiftEffect.Begin();
-        ShapeShiftEffect.CurrentTechnique.Passes[0].Begin();
+        ShapeShiftEffect.CurrentTechnique.Passes[0].Apply();
         Device.DrawUserIndexedPrimitives(PrimitiveType.TriangleList, CreationData, 0, 4, CreationIndices, 0, 2);
-        ShapeShiftEffect.CurrentTechnique.Passes[0].End();
-        ShapeShiftEffect.End();
 
         // The tile texture change is held back until TileUpdateDelay (0.25 s) after placement, so
         // the board updates partway through the creation effect.
@@ -1353,8 +1333,7 @@ public class Renderer
             NodeEffect.SpecularColor = Vector3.One * Specular;
         }
 
-        Device.RenderState.DepthBufferEnable = true;
-        Device.RenderState.DepthBufferWriteEnable = true;
+        Device.DepthStencilState = DepthStencilState.Default;
         NodeWorldMatrix = Matrix.Identity;
         Vector3 coreColor = Vector3.Zero;
 
@@ -1412,13 +1391,13 @@ public class Renderer
                             coreColor = Vector3.One * .5f;
                         }
 
-                        Device.RenderState.AlphaBlendEnable = false;
+                        Device.BlendState = BlendState.Opaque;
                         DrawModel(NodeModel, NodeTransforms, j, -i, glow, coreColor);
                     }
                 }
                 else if (Logic.Grid[j, i] == Connexus.Logic.EGridState.SUPER_NODE)
                 {
-                    Device.RenderState.AlphaBlendEnable = true;
+                    Device.BlendState = BlendState.AlphaBlend;
                     // A super node is drawn with whatever coreColor the last normal node left, or
                     // zero if it is the first. Its look depends on SuperEffect, not on this value.
                     DrawModel(SuperNodeModel, SuperNodeTransforms, j, -i, glow, coreColor);
@@ -1437,7 +1416,7 @@ public class Renderer
 
         for (int i = 0; i < Logic.CoreCount; ++i)
         {
-            Device.RenderState.AlphaBlendEnable = false;
+            Device.BlendState = BlendState.Opaque;
             DrawModel(CoreModel, CoreTransforms, Logic.CoreCenterX[i], -Logic.CoreCenterY[i], glow, coreColor);
         }
     }
@@ -1455,9 +1434,8 @@ public class Renderer
             NodeEffect.SpecularColor = Vector3.One * Specular;
         }
 
-        Device.RenderState.DepthBufferEnable = true;
-        Device.RenderState.DepthBufferWriteEnable = true;
-        Device.RenderState.AlphaBlendEnable = false;
+        Device.DepthStencilState = DepthStencilState.Default;
+        Device.BlendState = BlendState.Opaque;
 
         Color DrawColor = Color.White;
         if (glow)
@@ -1466,11 +1444,8 @@ public class Renderer
         }
         DrawModel(CoreModel, CoreTransforms, 0, 0, glow, DrawColor.ToVector3());
 
-        Sprites.Begin(SpriteBlendMode.Additive, SpriteSortMode.Deferred, SaveStateMode.SaveState);
-        // Point filtering keeps the title texture sharp. SaveState brings back the sampler state
-        // afterwards.
-        Device.SamplerStates[0].MinFilter = TextureFilter.None;
-        Device.SamplerStates[0].MagFilter = TextureFilter.None;
+        // Point filtering keeps the title texture sharp.
+        Sprites.Begin(SpriteSortMode.Deferred, BlendState.Additive, SamplerState.PointClamp, null, null);
 
         // The glow pass draws into the 400x300 target, so the title rectangle is scaled to that
         // size rather than the viewport.
@@ -1632,7 +1607,7 @@ public class Renderer
         DataCollector.Get().SetValue("ImagesEnabled", !glow);
         if (!glow)
         {
-            if (MainGame.GameState == MainGame.EGameState.IN_GAME ||
+            if (MainGame.GameState == MainGame.EGameState.PLAYING ||
             MainGame.GameState == MainGame.EGameState.IN_GAME_MENU ||
             MainGame.GameState == MainGame.EGameState.RESULTS)
             {
@@ -1667,11 +1642,11 @@ public class Renderer
         {
             // The menu has to be drawn to its own target first, so the current glow target is
             // remembered here and copied back in afterwards at the reduced glow size.
-            RenderTarget2D BackTarget = (RenderTarget2D)Device.GetRenderTarget(0);
-            Device.SetRenderTarget(0, menuTarget);
-            Device.Clear(ClearOptions.Target, Color.TransparentBlack, 1f, 0);
+            RenderTarget2D BackTarget = (RenderTarget2D)Device.GetRenderTargets()[0].RenderTarget;
+            Device.SetRenderTarget(menuTarget);
+            Device.Clear(ClearOptions.Target, Color.Transparent, 1f, 0);
 
-            if (MainGame.GameState == MainGame.EGameState.IN_GAME ||
+            if (MainGame.GameState == MainGame.EGameState.PLAYING ||
                 MainGame.GameState == MainGame.EGameState.IN_GAME_MENU ||
                 MainGame.GameState == MainGame.EGameState.RESULTS)
             {
@@ -1702,22 +1677,30 @@ public class Renderer
                 }
             }
 
-            Device.SetRenderTarget(0, newTarget);
+            Device.SetRenderTarget(newTarget);
             Device.Clear(Color.Black);
 
-            MenuFullScreenTexture = menuTarget.GetTexture();
+            MenuFullScreenTexture = menuTarget;
 
-            Sprites.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Deferred, SaveStateMode.SaveState);
-            Device.RenderState.ColorWriteChannels = ColorWriteChannels.Red | ColorWriteChannels.Green | ColorWriteChannels.Blue;
-            // Only red, green and blue are written from here on, so the alpha already cleared into
+            // Only red, green and blue are written in this batch, so the alpha already cleared into
             // the glow target stays as it is while the scene and menu are copied in.
-            Sprites.Draw(BackTarget.GetTexture(), TargetRect, Color.White);
+            Sprites.Begin(SpriteSortMode.Deferred, ColorOnlyBlend);
+            Sprites.Draw(BackTarget, TargetRect, Color.White);
             // The menu is tinted with the current glow colour, so menu text glows in the colour of
             // the active player and blends along with the turn change.
             Sprites.Draw(MenuFullScreenTexture, TargetRect, CurrentColor);
             Sprites.End();
         }
     }
+
+    static readonly BlendState ColorOnlyBlend = new BlendState
+    {
+        ColorSourceBlend = Blend.One,
+        AlphaSourceBlend = Blend.One,
+        ColorDestinationBlend = Blend.InverseSourceAlpha,
+        AlphaDestinationBlend = Blend.InverseSourceAlpha,
+        ColorWriteChannels = ColorWriteChannels.Red | ColorWriteChannels.Green | ColorWriteChannels.Blue
+    };
 
     public void NotifyPiecePlaced(GameTime time)
     {
