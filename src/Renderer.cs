@@ -1531,8 +1531,9 @@ public class Renderer
                 }
                 else if (Logic.Grid[i, j] == Logic.EGridState.NODE_DIM)
                 {
-                    // A dim node that was a super node last frame gets no creation effect.
-                    if (PreviousStateGrid[i, j] != (int)Logic.EGridState.SUPER_NODE)
+                    // Only a dim node that was not one last frame, a node just placed, gets a
+                    // creation effect.
+                    if (PreviousStateGrid[i, j] != (int)Logic.EGridState.NODE_DIM)
                     {
                         NodeCreationData NewNode = new NodeCreationData();
                         NewNode.Position = Vector3.Zero;

@@ -11,10 +11,10 @@ namespace Connexus
         // This is silly; here just because Color doesn't have an explicit constructor for floats.
         public static void BuildColor(float red, float green, float blue, float alpha, ref Color dest)
         {
-            // Packs alpha into the top byte, then red, green and blue down to the low byte. Each
+            // Packs alpha into the top byte, then blue, green and red down to the low byte. Each
             // channel is 255 times its float, truncated by the byte cast, so 0.5 gives 127 and 1.0
             // gives 255.
-            dest.PackedValue = (uint)((uint)((byte)(255.0f * red) * 65536) + (byte)(255.0f * green) * 256 + (byte)(255.0f * blue) + (byte)(255.0f * alpha) * 16777216);
+            dest.PackedValue = (uint)((uint)((byte)(255.0f * blue) * 65536) + (byte)(255.0f * green) * 256 + (byte)(255.0f * red) + (byte)(255.0f * alpha) * 16777216);
         }
 
         public static void ColorToVec3(Color input, ref Vector3 output)
