@@ -299,10 +299,10 @@ namespace Connexus
                 destX >= powerGrid.GetLength(0) || destY >= powerGrid.GetLength(1))
                 return;
 
-            if (Utilities.IsOtherPlayerPiece(stateGrid, destX, destY, target))
+            if (Utilities.IsOtherPlayerPiece(stateGrid, destX, destY, target + 1))
                 return;
 
-            if (Utilities.IsNode(stateGrid, destX, destY) || Utilities.IsThisPlayerPiece(stateGrid, destX, destY, target))
+            if (Utilities.IsNode(stateGrid, destX, destY) || Utilities.IsThisPlayerPiece(stateGrid, destX, destY, target + 1))
             {
                 // Free cells take the source's distance and spread within the same pass, so a
                 // connected run of the target's pieces counts as one step.
@@ -520,9 +520,9 @@ namespace Connexus
             foreach (EnemyNode node in nodes)
             {
                 int newDist = FindShortestDistance(stateGrid, powerGrid, node, target, false, ref pathGrid);
-                // FindShortestDistance returns -1 when no path exists, not InvalidDist, so this
-                // branch and the pain check compare against different values.
-                if (node.Dist != InvalidDist && newDist == InvalidDist)
+                // FindShortestDistance returns -1 when no path exists: a node cut off from power
+                // counts as blocked, a longer path as pain.
+                if (node.Dist != -1 && newDist == -1)
                 {
                     bool isElsePowered = false;
                     for (int p = 0; p < logic.NumPlayers; ++p)
@@ -534,7 +534,7 @@ namespace Connexus
                     if (isElsePowered)
                         blocked += 1;
                 }
-                else if (newDist != InvalidDist)
+                else if (newDist != -1)
                     pain += (newDist - node.Dist);
             }
 

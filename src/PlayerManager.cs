@@ -291,56 +291,9 @@ namespace Connexus
 		public EPlayerSelectResult UpdatePlayerSelect(GameTime gameTime, Logic logic)
 		{
 			SelectedItem = PlayerSelectMenu.Update(gameTime);
+			EPlayerSelectResult result = EPlayerSelectResult.NOTHING;
 			if (SelectedItem != null)
-			{
-				string action = SelectedItem.Actions[0];
-				string data = SelectedItem.Datas[0];
-				if (action == "ChooseType" || action == "ChooseName" || action == "ChooseColor")
-				{
-					SelectedPlayer = Convert.ToInt32(data);
-					DataCollector.Get().SetValue("EditPlayer", SelectedPlayer);
-					PlayerSelectMenu.SubMenu = action == "ChooseType" ? PlayerTypeMenu : action == "ChooseName" ? PlayerNameMenu : PlayerColorMenu;
-					PlayerSelectMenu.SubMenu.Reset();
-				}
-				else if (action == "SetParam")
-				{
-					// "PlayerType:Name" sets the controller of the slot held by EditPlayer.
-					logic.SetParam(data);
-					PlayerType[SelectedPlayer - 1] = data.Substring(data.IndexOf(':') + 1);
-					PlayerSelectMenu.SubMenu = null;
-				}
-				else if (action == "SetName")
-				{
-					PlayerName[SelectedPlayer - 1] = data;
-					PlayerSelectMenu.SubMenu = null;
-				}
-				else if (action == "SetColor")
-				{
-					PlayerColor[SelectedPlayer - 1] = data;
-					PlayerSelectMenu.SubMenu = null;
-				}
-				else if (action == "Break")
-				{
-					if (PlayerSelectMenu.SubMenu != null)
-					{
-						PlayerSelectMenu.SubMenu = null;
-					}
-					else
-					{
-						PlayerSelectMenu.Reset();
-						return EPlayerSelectResult.BACK;
-					}
-				}
-				else if (action == "Done")
-				{
-					if (StartPlayers(logic))
-					{
-						PlayerSelectMenu.Reset();
-						return EPlayerSelectResult.DONE;
-					}
-					SoundManager.Get().PlaySound("error2");
-				}
-			}
+				result = SelectPlayerItem(SelectedItem, logic);
 
 			foreach (MenuItem item in PlayerSelectMenu.Items)
 			{
@@ -350,6 +303,61 @@ namespace Connexus
 					item.Text = PlayerName[Convert.ToInt32(item.Datas[0]) - 1];
 				else if (item.Actions[0] == "ChooseColor")
 					item.Text = PlayerColor[Convert.ToInt32(item.Datas[0]) - 1];
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Carries out an item chosen on the player-select screen or one of its chooser menus.
+		/// </summary>
+		internal EPlayerSelectResult SelectPlayerItem(MenuItem selected, Logic logic)
+		{
+			string action = selected.Actions[0];
+			string data = selected.Datas[0];
+			if (action == "ChooseType" || action == "ChooseName" || action == "ChooseColor")
+			{
+				SelectedPlayer = Convert.ToInt32(data);
+				DataCollector.Get().SetValue("EditPlayer", SelectedPlayer);
+				PlayerSelectMenu.SubMenu = action == "ChooseType" ? PlayerTypeMenu : action == "ChooseName" ? PlayerNameMenu : PlayerColorMenu;
+				PlayerSelectMenu.SubMenu.Reset();
+			}
+			else if (action == "SetParam")
+			{
+				// "PlayerType:Name" sets the controller of the slot held by EditPlayer.
+				logic.SetParam(data);
+				PlayerType[SelectedPlayer - 1] = data.Substring(data.IndexOf(':') + 1);
+				PlayerSelectMenu.SubMenu = null;
+			}
+			else if (action == "SetName")
+			{
+				PlayerName[SelectedPlayer - 1] = data;
+				PlayerSelectMenu.SubMenu = null;
+			}
+			else if (action == "SetColor")
+			{
+				PlayerColor[SelectedPlayer - 1] = data;
+				PlayerSelectMenu.SubMenu = null;
+			}
+			else if (action == "Break")
+			{
+				if (PlayerSelectMenu.SubMenu != null)
+				{
+					PlayerSelectMenu.SubMenu = null;
+				}
+				else
+				{
+					PlayerSelectMenu.Reset();
+					return EPlayerSelectResult.BACK;
+				}
+			}
+			else if (action == "Done")
+			{
+				if (StartPlayers(logic))
+				{
+					PlayerSelectMenu.Reset();
+					return EPlayerSelectResult.DONE;
+				}
+				SoundManager.Get().PlaySound("error2");
 			}
 			return EPlayerSelectResult.NOTHING;
 		}

@@ -43,20 +43,22 @@ namespace Connexus
         {
             Logic logic = Logic.Get();
             DataCollector data = DataCollector.Get();
-            string text = "";
-            // An AI battle has already started its count over when its last round ends.
-            if (!data.GetBool("AIBattle"))
-                text = "Round " + data.GetInt("RoundCount") + " of " + data.GetInt("NumberOfRounds") + "\n";
+            // An AI battle has already reset the board and started its count over when its last
+            // round ends, so only the wins are shown for it.
+            bool battle = data.GetBool("AIBattle");
+            string text = battle ? "AI battle\n" : "Round " + data.GetInt("RoundCount") + " of " + data.GetInt("NumberOfRounds") + "\n";
             for (int i = 1; i <= logic.NumPlayers; ++i)
             {
                 if (logic.Winner != i)
                     text += "<Dark>";
-                text += PlayerManager.Get().PlayerName[i - 1] + ": " + logic.GetScore(i) + " points, "
-                    + data.GetInt("PlayerWins" + i) + " wins\n";
+                text += PlayerManager.Get().PlayerName[i - 1] + ": ";
+                if (!battle)
+                    text += logic.GetScore(i) + " points, ";
+                text += data.GetInt("PlayerWins" + i) + " wins\n";
             }
-            if (logic.Winner == 0)
+            if (logic.Winner == 0 && !battle)
                 text += "The round is a tie";
-            else
+            else if (!battle)
                 text += "Winner: " + PlayerManager.Get().PlayerName[logic.Winner - 1];
 
             ResultsFrame.DisplayText = text;

@@ -70,13 +70,12 @@ namespace Connexus
         }
 
         /// <summary>
-        /// Plays nothing while SoundEnabled is false.
+        /// Plays nothing while SoundEnabled is false; returns whether the sound was started.
         /// </summary>
-        public void PlaySound(string name)
+        public bool PlaySound(string name)
         {
             SoundEffect sound;
-            if (DataCollector.Get().GetBool("SoundEnabled") && Sounds.TryGetValue(name, out sound))
-                sound.Play();
+            return DataCollector.Get().GetBool("SoundEnabled") && Sounds.TryGetValue(name, out sound) && sound.Play();
         }
 
         public void PlayMusic(string playlist)
