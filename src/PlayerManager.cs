@@ -278,7 +278,7 @@ namespace Connexus
 					while(DecideThread.ThreadState == ThreadState.Unstarted)
 					{
 					}
-					// Remembered so a later call for a different player aborts this thread.
+					// Remembered so a later call for a different player leaves this thread unread.
 					ThreadPlayerIndex = player;
 					place = false; pass = false; rotateCCW = false; rotateCW = false;
 				}
