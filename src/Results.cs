@@ -56,10 +56,8 @@ namespace Connexus
                     text += logic.GetScore(i) + " points, ";
                 text += data.GetInt("PlayerWins" + i) + " wins\n";
             }
-            if (logic.Winner == 0 && !battle)
-                text += "The round is a tie";
-            else if (!battle)
-                text += "Winner: " + PlayerManager.Get().PlayerName[logic.Winner - 1];
+            if (!battle)
+                text += logic.Winner == 0 ? "The round is a tie" : "Winner: " + PlayerManager.Get().PlayerName[logic.Winner - 1];
 
             ResultsFrame.DisplayText = text;
             TimeShown = 0;
