@@ -88,13 +88,18 @@ namespace Connexus
         public void StopMusic()
         {
             if (Music != null)
-                Music.Stop();
+                Music.Dispose();
             Music = null;
             Playlist = null;
         }
 
+        /// <summary>
+        /// The instance of the track before is released, so its sound source is free again.
+        /// </summary>
         void PlayTrack(int track)
         {
+            if (Music != null)
+                Music.Dispose();
             Track = track;
             Music = Playlist[track].CreateInstance();
             Music.Play();
