@@ -448,11 +448,20 @@ namespace Connexus {
 
 
 			// Nodes are only dropped outside the box of half-size CoreSpacing around the middle,
-			// and only on empty cells. The loop keeps drawing until the count is reached, so
-			// NodeCount plus SuperNodeCount must fit in the free cells outside that box. On a 21
-			// grid with spacing 4, cells with x ≤ 6 or x ≥ 14 qualify, and the same goes for y.
+			// and only on empty cells. The loops keep drawing until the count is reached or no
+			// such cell is left free, so a small board gets as many nodes as fit. On a 21 grid
+			// with spacing 4, cells with x ≤ 6 or x ≥ 14 qualify, and the same goes for y.
+			int FreeCells = 0;
+			for (int x = 0; x < Width; x++)
+			{
+				for (int y = 0; y < Height; y++)
+				{
+					if (((x <= Width/2 - CoreSpacingX) || (x >= Width/2 + CoreSpacingX) || (y <= Height/2 - CoreSpacingY) || (y >= Height/2 + CoreSpacingY)) && Grid[x,y] == EGridState.EMPTY)
+						FreeCells++;
+				}
+			}
 			i = 0;
-			while (i < NodeCount)
+			while (i < NodeCount && FreeCells > 0)
 			{
 
 				int MinX = Width/2 - CoreSpacingX;
@@ -468,11 +477,12 @@ namespace Connexus {
             		{
             			Grid[rx,ry] = EGridState.NODE_DIM;
             			i++;
+            			FreeCells--;
             		}
 				}
 			}
 			i = 0;
-			while (i < SuperNodeCount)
+			while (i < SuperNodeCount && FreeCells > 0)
 			{
 				int MinX = Width/2 - CoreSpacingX;
 				int MaxX = Width/2 + CoreSpacingX;
@@ -487,6 +497,7 @@ namespace Connexus {
             		{
             			Grid[rx,ry] = EGridState.SUPER_NODE;
             			i++;
+            			FreeCells--;
             		}
 				}
 			}

@@ -112,6 +112,11 @@ namespace Connexus.Tests
             Assert.Equal(5, Count(logic, G.NODE_LIT));
             Assert.Equal(3, Count(logic, G.NODE_DIM));
             Assert.False(logic.UsingTimeLimit);
+
+            // Two cores on the smallest board leave only the top and bottom rows for nodes.
+            logic.Load(new[] { "Core", "Nodes" }, new[] { "1", "25" });
+            logic.Reset();
+            Assert.Equal(18, Count(logic, G.NODE_DIM));
         }
     }
 }
