@@ -70,7 +70,7 @@ namespace Connexus
 
             if (Grid[curX, curY] == 0)
                 varCost = 1;
-            else if(Grid[curX, curY] == 1 + 2*(PlayerSlot-1))
+            else if(Grid[curX, curY] == PlayerSlot)
                 varCost = 0;
             else if (Utilities.IsPowered(PowerGrid, curX, curY, PlayerSlot))
                 varCost = 0;
@@ -139,7 +139,7 @@ namespace Connexus
 
         /// <summary>
         /// Caller must supply arrays of at least Dist entries; walks predecessors back from the
-        /// reached cell toward the start.
+        /// reached cell toward the start, and stops at the start.
         /// </summary>
         public void GetPath( ref int[] PathX, ref int[] PathY, int Dist)
         {
@@ -147,7 +147,7 @@ namespace Connexus
             int tempClosestY = closestY;
 
             // note, Run must have been called first. 
-            for (int a = 0; a < Dist; a++){
+            for (int a = 0; a < Dist && previousX[tempClosestX, tempClosestY] != -1; a++){
                 PathX[a] = previousX[tempClosestX, tempClosestY];
                 PathY[a] = previousY[tempClosestX, tempClosestY];
                 tempClosestX = PathX[a];
@@ -157,12 +157,20 @@ namespace Connexus
 
         public void GetPath(ref int[] PathX, ref int[] PathY)
         {
-            int dist = this.dist[closestX, closestY];
+            // The steps back to the start are counted, since the cost is no length: zero-cost
+            // steps make the path longer, and another player's piece costs half of MaxValue.
+            int dist = 0;
+            for (int x = closestX, y = closestY; previousX[x, y] != -1; dist++)
+            {
+                int stepX = previousX[x, y];
+                y = previousY[x, y];
+                x = stepX;
+            }
 
             int tempClosestX = closestX;
             int tempClosestY = closestY;
 
-            // Length is cost + 1, but zero-cost steps mean the real path can be longer than this.
+            // Length is the step count + 1.
             PathX = new int[dist + 1];
             PathY = new int[dist + 1];
             for (int a = 0; a < dist; a++)

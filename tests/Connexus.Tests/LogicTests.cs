@@ -82,6 +82,25 @@ namespace Connexus.Tests
             Assert.Equal(2, logic.CurrentTurn);
         }
 
+        [Fact]
+        public void DijkstraPathWalksBackToTheStartAndNoFurther()
+        {
+            // One row: the start, two of player 2's pieces, then a cell powered for player 2.
+            int[,] grid = { { 0 }, { 2 }, { 2 }, { 8 } };
+            int[,] power = { { 0 }, { 0 }, { 0 }, { 4 } };
+            Dijkstra search = new Dijkstra(2);
+            int[] pathX = null, pathY = null;
+            Assert.Equal(1, search.Run(power, grid, 4, 1, 0, 0));
+            search.GetPath(ref pathX, ref pathY);
+            Assert.Equal(new[] { 2, 1, 0 }, pathX.Take(3));
+
+            // Behind player 1's pieces the power is reached with no step to walk back.
+            grid[1, 0] = grid[2, 0] = 1;
+            Assert.Equal(1, search.Run(power, grid, 4, 1, 0, 0));
+            search.GetPath(ref pathX, ref pathY);
+            Assert.Single(pathX);
+        }
+
         static int Count(Logic logic, G state)
         {
             return logic.Grid.Cast<G>().Count(g => g == state);
