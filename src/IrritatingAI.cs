@@ -256,8 +256,8 @@ namespace Connexus
                 if(Rotations < Decision.Rot)
                 {
                     Rotations++;
-                    // One rotation per frame; Harass counts rotations by turning clockwise in
-                    // RotatePiece(true, ...), but here the flag is counter-clockwise.
+                    // One rotation per frame; Harass counts rotations with RotatePiece(true, ...),
+                    // the same counter-clockwise turn that this flag makes.
                     rotateCCW = true;
                 }
             }
@@ -527,8 +527,8 @@ namespace Connexus
                     bool isElsePowered = false;
                     for (int p = 0; p < logic.NumPlayers; ++p)
                     {
-                        if (p != Target || p == PlayerSlot)
-                            isElsePowered |= Utilities.IsPowered(powerGrid, x, y, p);
+                        if (p != Target || p + 1 == PlayerSlot)
+                            isElsePowered |= Utilities.IsPowered(powerGrid, node.X, node.Y, p + 1);
                     }
 
                     if (isElsePowered)

@@ -46,8 +46,8 @@ namespace Connexus
             // If we're in the middle of rotating or picking a move to make
             if (CurrentRotation != 0 && Rotating)
             {
-                // Searching counts rotations clockwise; playing the same count counter-clockwise
-                // matches it only when the piece has two-fold symmetry or needs at most two turns.
+                // Searching counts rotations with RotatePiece(true, ...), the same
+                // counter-clockwise turn that this flag makes.
                 rotateCCW = true;
                 CurrentRotation--;
                 return;
@@ -138,8 +138,8 @@ namespace Connexus
                     GetGridCopies(logic, ref myStateGrid, ref myPowerGrid);
                     Utilities.GetPieceCopy(logic, ref myPieceX, ref myPieceY);
 
-                    // Clockwise turns replay the orientation recorded for this result during the
-                    // search.
+                    // Counter-clockwise turns replay the orientation recorded for this result
+                    // during the search.
                     for (int rot = 0; rot < testResult.numRotations; rot++)
                     {
                         Utilities.RotatePiece(true, ref myPieceX, ref myPieceY);
