@@ -653,7 +653,9 @@ namespace Connexus {
 					PlayerManager.Get().NewTurn(this, Turn);
 
 					Renderer.NotifyTurnEnded(Time, OldTurn, Turn);
+					LastX[OldTurn-1] = CursorX;
 					CursorX = LastX[Turn-1];
+					LastY[OldTurn-1] = CursorY;
 					CursorY = LastY[Turn-1];
 
 					Renderer.SetHighlightColor(Turn);

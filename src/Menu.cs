@@ -84,7 +84,7 @@ namespace Connexus
             // Load all menus and menu items from XML
             // at the given location
             //
-            XmlTextReader reader = new XmlTextReader(TitleContainer.OpenStream(filename));
+            using XmlTextReader reader = new XmlTextReader(TitleContainer.OpenStream(filename));
             // A null resolver stops the reader from fetching external resources such as DTDs
             // referenced by the file.
             reader.XmlResolver = null;

@@ -294,6 +294,8 @@ public class Renderer
             MenuTarget.Dispose();
         if (MenuFullScreenTexture != null)
             MenuFullScreenTexture.Dispose();
+        if (BackBuffer != null)
+            BackBuffer.Dispose();
     }
 
     public void SetDevice(GraphicsDevice device)
@@ -746,6 +748,8 @@ public class Renderer
     
     private void InitFullScreenEffects()
     {
+        // A new round replaces the targets, so the old ones are released first.
+        UnloadContent();
         PresentationParameters pp = Device.PresentationParameters;
         SurfaceFormat format = pp.BackBufferFormat;
 

@@ -37,7 +37,7 @@ namespace Connexus
         public void LoadMusic(string filename)
         {
             List<SoundEffect> currList = null;
-            using (XmlReader reader = XmlReader.Create(TitleContainer.OpenStream(filename)))
+            using (XmlReader reader = XmlReader.Create(TitleContainer.OpenStream(filename), new XmlReaderSettings { CloseInput = true }))
             {
                 while (reader.Read())
                 {
