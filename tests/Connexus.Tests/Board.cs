@@ -58,13 +58,21 @@ namespace Connexus.Tests
         /// </summary>
         public static void Place(Logic logic, int x, int y)
         {
+            GiveLine(logic);
+            ScriptedPlayer player = (ScriptedPlayer)PlayerManager.Get().PlayerControllers[logic.CurrentTurn - 1];
+            player.X = x; player.Y = y; player.Place = true;
+            Step(logic);
+        }
+
+        /// <summary>
+        /// The player to move is handed the vertical line of five.
+        /// </summary>
+        public static void GiveLine(Logic logic)
+        {
             int[] px = null, py = null;
             logic.GetPiece(0, 0, ref px, ref py);
             px.CopyTo(logic.CurPieceX, 0);
             py.CopyTo(logic.CurPieceY, 0);
-            ScriptedPlayer player = (ScriptedPlayer)PlayerManager.Get().PlayerControllers[logic.CurrentTurn - 1];
-            player.X = x; player.Y = y; player.Place = true;
-            Step(logic);
         }
 
         public static void Pass(Logic logic)
