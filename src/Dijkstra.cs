@@ -34,13 +34,13 @@ namespace Connexus
         /// </summary>
         private static void ExtractMin( int Width, int Height, int[,] dist, ref int[,] done, ref int closestX, ref int closestY ){
 
-                Int32 num1 = Int32.MaxValue;
+                Int32 minDist = Int32.MaxValue;
                 for(int a = 0; a < Width; a++){
                     for(int b=0; b < Height; b++){
-                        if(done[a,b] == -1 && dist[a,b] <= num1){
+                        if(done[a,b] == -1 && dist[a,b] <= minDist){
                             closestX = a;
                             closestY = b;
-                            num1 = dist[a,b];
+                            minDist = dist[a,b];
                         }
                     }
                 }     

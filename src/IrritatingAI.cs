@@ -465,9 +465,9 @@ namespace Connexus
 
             result = new PlaceResult();
 
-            int[] dummyX = null, dummyY = null;
-            Utilities.GetPieceCopy(logic, ref dummyX, ref dummyY);
-            numRotations = Utilities.GetNumRotations(dummyX, dummyY);
+            int[] pieceX = null, pieceY = null;
+            Utilities.GetPieceCopy(logic, ref pieceX, ref pieceY);
+            numRotations = Utilities.GetNumRotations(pieceX, pieceY);
         }
 
         /// <summary>

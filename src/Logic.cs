@@ -545,10 +545,10 @@ namespace Connexus {
 				// a 10 s limit.
 				bool TimeOut = TimeLimitOn && (1.0f - (LocalTime/TimeLimit)) < 0.0f;
 				bool CursorPlace = false;
-				bool PortScan = false;
+				bool Pass = false;
 				bool RotL = false;
 				bool RotR = false;
-				PlayerManager.Get().Decide(this, Turn, ref CursorX, ref CursorY, out CursorPlace, out RotL, out RotR, out PortScan);
+				PlayerManager.Get().Decide(this, Turn, ref CursorX, ref CursorY, out CursorPlace, out RotL, out RotR, out Pass);
 				if (RotR || RotL)
                     RotatePiece(RotR);
 
@@ -638,8 +638,8 @@ namespace Connexus {
 						TurnStartTime = CurrentTime;
 					}
 
-				} else if (PortScan || TimeOut) {
-					if (PortScan)
+				} else if (Pass || TimeOut) {
+					if (Pass)
 					{
 						SetPlayerPassed(Turn, true);
 					}

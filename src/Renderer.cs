@@ -260,10 +260,10 @@ public class Renderer
         CreationTextures = new Texture2D[5];
         for (int i = 0; i < 5; i++)
         {
-            String Incomplete = "Textures\\Piece";
-            Incomplete += i.ToString();
-            Incomplete += "Creation";
-            CreationTextures[i] = content.Load<Texture2D>(Incomplete);
+            String AssetName = "Textures\\Piece";
+            AssetName += i.ToString();
+            AssetName += "Creation";
+            CreationTextures[i] = content.Load<Texture2D>(AssetName);
         }
         ShapeShiftEffect.Parameters["HeightField"].SetValue(CreationTextures[0]);
         Texture2D Profile = content.Load<Texture2D>("Textures\\CreationProfile");
@@ -411,9 +411,7 @@ public class Renderer
         PieceData[0, 0, 9].Position = new Vector3(-.5f, 2.5f, 0);
         PieceData[0, 0, 10].Position = new Vector3(-.5f, 1.5f, 0);
         PieceData[0, 0, 11].Position = new Vector3(-.5f, .5f, 0);
-        // TileChartWidth is 12 here, the same value as the last vertex index, PieceVertexCount -
-        // 1.
-        PieceData[0, 0, TileChartWidth].Position = new Vector3(-.5f, -.5f, 0); // End
+        PieceData[0, 0, PieceVertexCount - 1].Position = new Vector3(-.5f, -.5f, 0); // End
 
         // J piece
         PieceData[1, 0, 0].Position = new Vector3(-.5f, -.5f, 0); // Center
@@ -428,7 +426,7 @@ public class Renderer
         PieceData[1, 0, 9].Position = new Vector3(1.5f, .5f, 0);
         PieceData[1, 0, 10].Position = new Vector3(.5f, .5f, 0);
         PieceData[1, 0, 11].Position = new Vector3(-.5f, .5f, 0);
-        PieceData[1, 0, TileChartWidth].Position = new Vector3(-.5f, -.5f, 0); // End
+        PieceData[1, 0, PieceVertexCount - 1].Position = new Vector3(-.5f, -.5f, 0); // End
 
         // S piece
         PieceData[2, 0, 0].Position = new Vector3(-.5f, -.5f, 0); // Center
@@ -443,7 +441,7 @@ public class Renderer
         PieceData[2, 0, 9].Position = new Vector3(-1.5f, -.5f, 0);
         PieceData[2, 0, 10].Position = new Vector3(-1.5f, -1.5f, 0);
         PieceData[2, 0, 11].Position = new Vector3(-.5f, -1.5f, 0);
-        PieceData[2, 0, TileChartWidth].Position = new Vector3(-.5f, -.5f, 0); // End
+        PieceData[2, 0, PieceVertexCount - 1].Position = new Vector3(-.5f, -.5f, 0); // End
 
         // I piece
         PieceData[3, 0, 0].Position = new Vector3(-.5f, -.5f, 0); // Center
@@ -458,7 +456,7 @@ public class Renderer
         PieceData[3, 0, 9].Position = new Vector3(-1.5f, -.5f, 0);
         PieceData[3, 0, 10].Position = new Vector3(-1.5f, -1.5f, 0);
         PieceData[3, 0, 11].Position = new Vector3(-.5f, -1.5f, 0);
-        PieceData[3, 0, TileChartWidth].Position = new Vector3(-.5f, -.5f, 0); // End
+        PieceData[3, 0, PieceVertexCount - 1].Position = new Vector3(-.5f, -.5f, 0); // End
 
         // Q piece
         PieceData[4, 0, 0].Position = new Vector3(-.5f, -.5f, 0); // Center
@@ -473,7 +471,7 @@ public class Renderer
         PieceData[4, 0, 9].Position = new Vector3(-1.5f, -.5f, 0);
         PieceData[4, 0, 10].Position = new Vector3(-1.5f, -1.5f, 0);
         PieceData[4, 0, 11].Position = new Vector3(-.5f, -1.5f, 0);
-        PieceData[4, 0, TileChartWidth].Position = new Vector3(-.5f, -.5f, 0); // End
+        PieceData[4, 0, PieceVertexCount - 1].Position = new Vector3(-.5f, -.5f, 0); // End
 
         // Super node
         SuperNodeData[0].Position = new Vector3(-.5f, -.5f, 0); // Center
@@ -1876,7 +1874,7 @@ public class Renderer
     /// </summary>
     public void SetHighlightColor(int player)
     {
-        float Brightness = NodeCreationLowSlope;
+        float Brightness = .2f;
         float PlayerR = Palette[player].R;
         float PlayerG = Palette[player].G;
         float PlayerB = Palette[player].B;

@@ -402,7 +402,7 @@ namespace Connexus
             score = 0;
             for (int i = 0; i < pieceX.Length; ++i)
                 if (stateGrid[x + pieceX[i], y + pieceY[i]] != 0)
-                    IsSuccessful = false; // Jactually protected by caller's list of placeable pieces, but let's be safe!
+                    IsSuccessful = false; // Actually protected by caller's list of placeable pieces, but let's be safe!
             if (IsSuccessful) // Now possible to refuse to overwrite nodes
                 for (int i = 0; i < pieceX.Length; ++i)
                     stateGrid[x + pieceX[i], y + pieceY[i]] = player;
@@ -642,22 +642,22 @@ namespace Connexus
         /// </summary>
         public static bool IsThisPlayerPiece(int[,] stateGrid, int x, int y, int player)
         {
-            int offend = stateGrid[x, y];
-            if (offend >= 12)
-                offend -= 12;
-            return offend == 1 + player - 1 ||
-                   offend == 7 + player - 1;
+            int state = stateGrid[x, y];
+            if (state >= 12)
+                state -= 12;
+            return state == (int)Logic.EGridState.PLAYER1_DIM + player - 1 ||
+                   state == (int)Logic.EGridState.PLAYER1_LIT + player - 1;
         }
 
         public static bool IsAnyPlayerPiece(int[,] stateGrid, int x, int y)
         {
-            int offend = stateGrid[x, y];
-            if (offend >= 12)
-                offend -= 12;
+            int state = stateGrid[x, y];
+            if (state >= 12)
+                state -= 12;
             // Values 1 to 4 are player pieces and 7 to 10 are their powered forms, after any
             // highlight of 12 is removed.
-            return (offend >= 1 && offend <= 4) || // has to be all pieces
-                   (offend >= 7 && offend <= 10);
+            return (state >= (int)Logic.EGridState.PLAYER1_DIM && state <= (int)Logic.EGridState.PLAYER4_DIM) || // has to be all pieces
+                   (state >= (int)Logic.EGridState.PLAYER1_LIT && state <= (int)Logic.EGridState.PLAYER4_LIT);
         }
 
         public static bool IsOtherPlayerPiece(int[,] stateGrid, int x, int y, int player)
