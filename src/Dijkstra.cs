@@ -91,7 +91,6 @@ namespace Connexus
         public int Run( int[,] PowerGrid, int[,] Grid, int Width, int Height, int nodeX, int nodeY ){
 
             const Int32 unreachable = Int32.MaxValue/2;
-            int cost1;
             int previous = -1;
 
             closestX = nodeX;
@@ -123,13 +122,13 @@ namespace Connexus
                         return 1;
                     //look adjacent to the closest node left right up down and calculate the cost of moving there. 
 
-                    cost1 = PathCost(PowerGrid, Grid, Width, Height, closestX + 1, closestY,
+                    PathCost(PowerGrid, Grid, Width, Height, closestX + 1, closestY,
                                       closestX, closestY, ref dist, ref previousX, ref previousY, done);
-                    cost1 = PathCost(PowerGrid, Grid, Width, Height, closestX - 1, closestY,
+                    PathCost(PowerGrid, Grid, Width, Height, closestX - 1, closestY,
                                       closestX, closestY, ref dist, ref previousX, ref previousY, done);
-                    cost1 = PathCost(PowerGrid, Grid, Width, Height, closestX, closestY + 1,
+                    PathCost(PowerGrid, Grid, Width, Height, closestX, closestY + 1,
                                       closestX, closestY, ref dist, ref previousX, ref previousY, done);
-                    cost1 = PathCost(PowerGrid, Grid, Width, Height, closestX, closestY - 1,
+                    PathCost(PowerGrid, Grid, Width, Height, closestX, closestY - 1,
                                       closestX, closestY, ref dist, ref previousX, ref previousY, done);
 
                 }

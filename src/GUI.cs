@@ -634,8 +634,8 @@ namespace Connexus
 					stringColor = unSelected;
 				}
 				
-				DestPos.X = MenuRect.X + (int)item.X;
-				DestPos.Y = MenuRect.Y + (int)item.Y;
+				DestPos.X = MenuRect.X + item.X;
+				DestPos.Y = MenuRect.Y + item.Y;
 				
 				item.Draw(Sprites, Font, DestPos, stringColor);
 			}

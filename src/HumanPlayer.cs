@@ -40,8 +40,7 @@ namespace Connexus
                                     out bool rotateCW, out bool rotateCCW, out bool pass)
         {
             //Default values
-            bool unused = false;
-            place = unused; rotateCW = unused; rotateCCW = unused; pass = unused;
+            place = false; rotateCW = false; rotateCCW = false; pass = false;
 
             //In case the turn needs to be manually forced
             //which padid to use

@@ -473,7 +473,7 @@ namespace Connexus {
                 
 				if( (rx <= MinX) || (rx >= MaxX) || (ry <= MinY) || (ry >= MaxY) )
 				{
-            		if((int)Grid[rx,ry] == (int)EGridState.EMPTY )
+            		if(Grid[rx,ry] == EGridState.EMPTY )
             		{
             			Grid[rx,ry] = EGridState.NODE_DIM;
             			i++;
@@ -493,7 +493,7 @@ namespace Connexus {
                 
 				if( (rx <= MinX) || (rx >= MaxX) || (ry <= MinY) || (ry >= MaxY) )
 				{
-            		if((int)Grid[rx,ry] == (int)EGridState.EMPTY )
+            		if(Grid[rx,ry] == EGridState.EMPTY )
             		{
             			Grid[rx,ry] = EGridState.SUPER_NODE;
             			i++;
@@ -1202,10 +1202,9 @@ namespace Connexus {
 
 		private bool IsGameOver()
 		{
-			int endCndtn = 0;
 			// 0 ends the round when all players have passed, 1 ends it when any score reaches
 			// ScoreLimit, and any other value never ends it.
-			endCndtn = DataCollector.Get().GetInt("EndCondition");
+			int endCndtn = DataCollector.Get().GetInt("EndCondition");
 
 			// If the end condition is when a player decides to stop
 			if (endCndtn == 0)
@@ -1223,8 +1222,7 @@ namespace Connexus {
 			// if the end condition is when a player hits a certain score
 			else if (endCndtn == 1)
 			{
-				int lim = 0;
-				lim = DataCollector.Get().GetInt("ScoreLimit");
+				int lim = DataCollector.Get().GetInt("ScoreLimit");
 				for (int iPlayer = 0; iPlayer < PlayerCount; iPlayer++)
 				{
 					if (GetScore(iPlayer+1) >= lim)

@@ -97,15 +97,13 @@ namespace Connexus
         {
             if (GameState == EGameState.MAIN_MENU || GameState == EGameState.IN_GAME_MENU)
             {
-                MenuItem result = null;
-                result = GameMenu.Update(gameTime);
+                MenuItem result = GameMenu.Update(gameTime);
                 if (result != null)
                     HandleMenuSelection(result, gameTime);
             }
             else if (GameState == EGameState.PLAYER_SELECT)
             {
-                PlayerManager.EPlayerSelectResult result = PlayerManager.EPlayerSelectResult.NOTHING;
-                result = PlayerManager.Get().UpdatePlayerSelect(gameTime, GameLogic);
+                PlayerManager.EPlayerSelectResult result = PlayerManager.Get().UpdatePlayerSelect(gameTime, GameLogic);
 
                 if (result == PlayerManager.EPlayerSelectResult.BACK)
                 {

@@ -320,7 +320,7 @@ namespace Connexus
                     {
                         int x = 0, y = 0;
                         string asset = "";
-                        Texture2D tex = null; ;
+                        Texture2D tex = null;
 
                         while (reader.MoveToNextAttribute())
                         {

@@ -75,7 +75,7 @@ namespace Connexus
 				// Every slot starts as a human controller; SetPlayerType later replaces it by
 				// class name.
 				PlayerControllers[ i ] = new HumanPlayer();
-				((HumanPlayer)PlayerControllers[i]).PlayerSlot = i + 1;
+				PlayerControllers[i].PlayerSlot = i + 1;
 			}
 			
 			// Runs after the array is filled because ClearInput walks PlayerControllers and would

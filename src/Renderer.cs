@@ -324,12 +324,12 @@ public class Renderer
         // with a 10x8 board it is min(72, 66) = 66. Padding of 0.2 gives 13 px of gap, so each
         // tile is 53 px with a 66 px step.
         int DestSquareSize = (int)Math.Min(Math.Floor(ViewportSize.X / (GridWidth + 1)), Math.Floor(ViewportSize.Y / (GridHeight + 1)));
-        int Empty = (int)(((float)DestSquareSize) * Padding);
+        int Empty = (int)(DestSquareSize * Padding);
         PixelSize = new Vector2(DestSquareSize - Empty, DestSquareSize - Empty);
         // This centres the padded board in the viewport. The extra margin cell and one gap are
         // split across both sides.
         GridOffset = new Vector2((float)(DestSquareSize + ViewportSize.X - (GridWidth + 1) * DestSquareSize + Empty), (float)(DestSquareSize + ViewportSize.Y - (GridHeight + 1) * DestSquareSize + Empty)) / 2;
-        PixelOffset = new Vector2((float)Empty, (float)Empty) + PixelSize;
+        PixelOffset = new Vector2(Empty, Empty) + PixelSize;
 
         DestRect = new Rectangle();
         DestRect.Width = (int)PixelSize.X;
@@ -1710,7 +1710,7 @@ public class Renderer
         LastCreationTime = (float)time.TotalGameTime.TotalSeconds;
         // This matches the cursor rotation, quarter turns about Z, and then moves to the cursor
         // cell.
-        CreationWorldMatrix = Matrix.CreateRotationZ((float)MathHelper.PiOver2 * Logic.CursorRotation);
+        CreationWorldMatrix = Matrix.CreateRotationZ(MathHelper.PiOver2 * Logic.CursorRotation);
         CreationPos.X = Logic.CursorX;
         CreationPos.Y = -Logic.CursorY;
         CreationPos.Z = 0f;
@@ -1765,7 +1765,7 @@ public class Renderer
         // Center Texel
         SampleWeights[0] = ComputeGaussian(0);
         SampleOffsetX[0] = new Vector2(0);
-        SampleOffsetY[0] = new Vector2((0));
+        SampleOffsetY[0] = new Vector2(0);
         float TotalWeights = SampleWeights[0];
 
         // Build horizontally offset data
@@ -1779,7 +1779,7 @@ public class Renderer
             // Offsets sit at 1.5, 3.5, 5.5 and so on texels, between two texels, so each bilinear
             // tap likely reads a pair of neighbouring texels. They are divided by the glow target
             // size, so with a 400-wide target, 1.5 becomes 0.00375 in UV.
-            float Offset = ((i * 2 + 1.5f));
+            float Offset = i * 2 + 1.5f;
             SampleOffsetX[i * 2 + 1].X = Offset / Target1.Width;
             SampleOffsetX[i * 2 + 1].Y = 0f;
             SampleOffsetY[i * 2 + 1].X = 0f;
@@ -1889,9 +1889,9 @@ public class Renderer
 
         for (int i = 0; i < Logic.HighlightOffset; i++)
         {
-            int CurrentR = (Palette[i].R);
-            int CurrentG = (Palette[i].G);
-            int CurrentB = (Palette[i].B);
+            int CurrentR = Palette[i].R;
+            int CurrentG = Palette[i].G;
+            int CurrentB = Palette[i].B;
 
             float NewR = (float)Math.Min(1, CurrentR / 255f + HighR);
             float NewG = (float)Math.Min(1, CurrentG / 255f + HighG);

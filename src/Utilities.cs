@@ -57,8 +57,7 @@ namespace Connexus
         /// </summary>
         public static void CheckButtons(int Player, out bool A, out bool B, out bool X, out bool Y, ref PadState PreviousState)
         {
-            bool Primed = false;
-            A = B = X = Y = Primed;
+            A = B = X = Y = false;
             // i runs from 1 to 4, so PlayerIndex i - 1 covers pads One to Four.
             for (int i = 1; i < 5; ++i)
             {
@@ -107,8 +106,7 @@ namespace Connexus
         public static void CheckExtraButtons(int player, out bool start, out bool back, out bool leftBumper, out bool rightBumper,
                                              ref PadState PreviousState)
         {
-            bool Primed = false;
-            start = back = leftBumper = rightBumper = Primed;
+            start = back = leftBumper = rightBumper = false;
             for (int i = 1; i < 5; ++i)
             {
                 if (player == i || player == 0)
@@ -330,7 +328,7 @@ namespace Connexus
             {
                 if (x + pieceX[i] < 0 || x + pieceX[i] >= logic.GridWidth || y + pieceY[i] < 0 || y + pieceY[i] >= logic.GridHeight)
                     return false;
-                else if ((int)logic.Grid[x + pieceX[i], y + pieceY[i]] != 0
+                else if (logic.Grid[x + pieceX[i], y + pieceY[i]] != Logic.EGridState.EMPTY
                     && logic.Grid[x + pieceX[i], y + pieceY[i]] != Logic.EGridState.HIGHLIGHT_OFFSET)
                     return false;
             }
