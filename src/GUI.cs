@@ -12,12 +12,12 @@ namespace Connexus
 		/// <summary>
 		/// -1 means placed automatically and -2 means centered; see Menu.EPos.
 		/// </summary>
-		public int X = -1, Y = -1;
+		public int X = (int)Menu.EPos.AUTO, Y = (int)Menu.EPos.AUTO;
 		/// <summary>
 		/// -1 makes the item match any cursor position on that axis and -2 asks AddItem to give it
 		/// the next row; see Menu.ESel.
 		/// </summary>
-		public int SelectX = -1, SelectY = -1;
+		public int SelectX = (int)Menu.ESel.NONE, SelectY = (int)Menu.ESel.NONE;
 		public List<string> Actions;
 		public List<string> Datas;
 		public string Description;
@@ -69,12 +69,12 @@ namespace Connexus
 			
 			// Automatic and centered positions are not real offsets yet, so they are measured from
 			// 0.
-			if (X != -2 && X != -1)
+			if (X != (int)Menu.EPos.CENTER && X != (int)Menu.EPos.AUTO)
 			{
 				x = X;
 			}
 			
-			if (Y != -2 && Y != -1)
+			if (Y != (int)Menu.EPos.CENTER && Y != (int)Menu.EPos.AUTO)
 			{
 				y = Y;
 			}
@@ -371,26 +371,26 @@ namespace Connexus
 			}
 			
 			// -1 means the size was left for the items to decide. Borders are added on both sides.
-			if (MenuRect.Width == -1)
+			if (MenuRect.Width == (int)EPos.AUTO)
 			{
 				MenuRect.Width = MaxX - MinX + (int)LineOffset.X*2;
 			}
 			
-			if (MenuRect.Height == -1)
+			if (MenuRect.Height == (int)EPos.AUTO)
 			{
 				MenuRect.Height = MaxY - MinY + (int)LineOffset.Y*2;
 			}
 			
-			if (MenuRect.X == -2)
+			if (MenuRect.X == (int)EPos.CENTER)
 			{
-				// Centres within a fixed 800x600 area; a Width still at -1 would be measured as
+				// Centres within the fixed view size; a Width still at -1 would be measured as
 				// that number.
-				MenuRect.X = (800 - MenuRect.Width)/2;
+				MenuRect.X = (Renderer.ViewWidth - MenuRect.Width)/2;
 			}
 			
-			if (MenuRect.Y == -2)
+			if (MenuRect.Y == (int)EPos.CENTER)
 			{
-				MenuRect.Y = (600 - MenuRect.Height)/2;
+				MenuRect.Y = (Renderer.ViewHeight - MenuRect.Height)/2;
 			}
 			
 			for(int i = 0; i < Items.Count; i++)
@@ -399,13 +399,13 @@ namespace Connexus
 				
 				// Runs after the menu is sized because centring an item needs the final menu width
 				// and height.
-				if (item.X == -2)
+				if (item.X == (int)EPos.CENTER)
 				{
 					Rectangle itemSize = item.GetSize(Font);
 					item.X = (MenuRect.Width - itemSize.Width)/2;
 				}
 				
-				if (item.Y == -2)
+				if (item.Y == (int)EPos.CENTER)
 				{
 					Rectangle itemSize = item.GetSize(Font);
 					item.Y = (MenuRect.Height - itemSize.Height)/2;
@@ -429,17 +429,17 @@ namespace Connexus
 		{
 			// Explicit and automatic X positions are moved inside the border, while centred ones
 			// are left for AutoSize.
-			if (item.X != -2)
+			if (item.X != (int)EPos.CENTER)
 			{
-				if (item.X == -1)
+				if (item.X == (int)EPos.AUTO)
 					item.X = 0;
 				
 				item.X += (int)LineOffset.X;
 			}
 			
-			if (item.Y != -2)
+			if (item.Y != (int)EPos.CENTER)
 			{
-				if (item.Y == -1)
+				if (item.Y == (int)EPos.AUTO)
 				{
 					// Auto rows stack by how many items came before, e.g. the third item sits at
 					// border + 2 line heights.
@@ -451,12 +451,12 @@ namespace Connexus
 				}
 			}
 			
-			if (item.SelectX == -2)
+			if (item.SelectX == (int)ESel.AUTO)
 			{
-				item.SelectX = -1;
+				item.SelectX = (int)ESel.NONE;
 			}
 			
-			if (item.SelectY == -2)
+			if (item.SelectY == (int)ESel.AUTO)
 			{
 				// CursorMaxY starts at -1, so the first auto row gets 0.
 				CursorMaxY++;
@@ -535,13 +535,13 @@ namespace Connexus
 				{
 					foreach(MenuItem item in Items)
 					{
-						if (item.SelectX == CursorPosX || item.SelectX == -1)
+						if (item.SelectX == CursorPosX || item.SelectX == (int)ESel.NONE)
 						{
-							if (item.SelectY == CursorPosY || item.SelectY == -1)
+							if (item.SelectY == CursorPosY || item.SelectY == (int)ESel.NONE)
 							{
 								// An item that is -1 on both axes matches every position but is
 								// never chosen, so it is decoration only.
-								if (item.SelectX != -1 || item.SelectY != -1)
+								if (item.SelectX != (int)ESel.NONE || item.SelectY != (int)ESel.NONE)
 								{
 									if ((item.Lock != "" && !DataCollector.Get().GetBool(item.Lock)))
 									{
@@ -604,9 +604,9 @@ namespace Connexus
 			{
 				MenuItem item = Items[ i ];
 				string Text = item.Text;
-				if (item.SelectX == CursorPosX || item.SelectX == -1)
+				if (item.SelectX == CursorPosX || item.SelectX == (int)ESel.NONE)
 				{
-					if (item.SelectY == CursorPosY || item.SelectY == -1)
+					if (item.SelectY == CursorPosY || item.SelectY == (int)ESel.NONE)
 					{
 						stringColor = selected;
 						// This shows the description only when the cursor matches the item on at

@@ -25,9 +25,9 @@ namespace Connexus
             graphics = new GraphicsDeviceManager(this);
 
             // The default size our game supports is 800x600.
-            graphics.PreferredBackBufferWidth = 800;
-            graphics.PreferredBackBufferHeight = 600;
-            graphics.IsFullScreen = false;
+            graphics.PreferredBackBufferWidth = Renderer.ViewWidth;
+            graphics.PreferredBackBufferHeight = Renderer.ViewHeight;
+            graphics.IsFullScreen = Renderer.IsFullScreen;
             Content.RootDirectory = "Content";
 
             GameState = EGameState.MAIN_MENU;

@@ -117,7 +117,7 @@ namespace Connexus
                                     // -2 stands for "Center" and -1 below for "Auto"; Menu is
                                     // expected to resolve these markers, so real coordinates of -1
                                     // or -2 cannot be given.
-                                    rect.X = -2;
+                                    rect.X = (int)Menu.EPos.CENTER;
                                 }
                                 else
                                 {
@@ -128,7 +128,7 @@ namespace Connexus
                             {
                                 if (reader.Value == "Center")
                                 {
-                                    rect.Y = -2;
+                                    rect.Y = (int)Menu.EPos.CENTER;
                                 }
                                 else
                                 {
@@ -139,7 +139,7 @@ namespace Connexus
                             {
                                 if (reader.Value == "Auto")
                                 {
-                                    rect.Width = -1;
+                                    rect.Width = (int)Menu.EPos.AUTO;
                                 }
                                 else
                                 {
@@ -150,7 +150,7 @@ namespace Connexus
                             {
                                 if (reader.Value == "Auto")
                                 {
-                                    rect.Height = -1;
+                                    rect.Height = (int)Menu.EPos.AUTO;
                                 }
                                 else
                                 {
@@ -178,8 +178,8 @@ namespace Connexus
                         // "Select=None" stores -1,-1.
                         string text = "Default", action = "", data = "";
                         string desc = "", type = "";
-                        int x = -1, y = -1;
-                        int selectX = -2, selectY = -2;
+                        int x = (int)Menu.EPos.AUTO, y = (int)Menu.EPos.AUTO;
+                        int selectX = (int)Menu.ESel.AUTO, selectY = (int)Menu.ESel.AUTO;
 
                         while (reader.MoveToNextAttribute())
                         {
@@ -199,7 +199,7 @@ namespace Connexus
                             {
                                 if (reader.Value == "Center")
                                 {
-                                    x = -2;
+                                    x = (int)Menu.EPos.CENTER;
                                 }
                                 else
                                 {
@@ -210,7 +210,7 @@ namespace Connexus
                             {
                                 if (reader.Value == "Center")
                                 {
-                                    y = -2;
+                                    y = (int)Menu.EPos.CENTER;
                                 }
                                 else
                                 {
@@ -221,8 +221,8 @@ namespace Connexus
                             {
                                 if (reader.Value == "None")
                                 {
-                                    selectX = -1;
-                                    selectY = -1;
+                                    selectX = (int)Menu.ESel.NONE;
+                                    selectY = (int)Menu.ESel.NONE;
                                 }
                                 else
                                 {
@@ -328,7 +328,7 @@ namespace Connexus
                             {
                                 if (reader.Value == "Center")
                                 {
-                                    x = -2;
+                                    x = (int)Menu.EPos.CENTER;
                                 }
                                 else
                                 {
@@ -339,7 +339,7 @@ namespace Connexus
                             {
                                 if (reader.Value == "Center")
                                 {
-                                    y = -2;
+                                    y = (int)Menu.EPos.CENTER;
                                 }
                                 else
                                 {

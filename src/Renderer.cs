@@ -257,8 +257,8 @@ public class Renderer
         NodeCreationEffect.Parameters["PrimaryColor"].SetValue(new Vector4(1f, 0f, 0f, 1f));
 
         ShapeShiftEffect = content.Load<Effect>("Shaders\\ShapeShifter");
-        CreationTextures = new Texture2D[5];
-        for (int i = 0; i < 5; i++)
+        CreationTextures = new Texture2D[Logic.PieceCount];
+        for (int i = 0; i < Logic.PieceCount; i++)
         {
             String AssetName = "Textures\\Piece";
             AssetName += i.ToString();
@@ -345,10 +345,10 @@ public class Renderer
         CameraPos.Y += -((GridHeight - 1) / 2f) - .1f * GridHeight;
 
         ViewMatrix = Matrix.CreateLookAt(CameraPos, new Vector3((GridWidth - 1) / 2f, -((GridHeight - 1) / 2f) - .1f * GridHeight, 0), Vector3.UnitY);
-        // The projection width is the viewport counted in cells, divided by 30 (the camera
-        // distance), so at the near plane of 1 one board cell covers about one destination square.
-        float AspectR = ViewportSize.X / DestSquareSize * 1.0f / 30;
-        float AspectV = ViewportSize.Y / DestSquareSize * 1.0f / 30;
+        // The projection width is the viewport counted in cells, divided by the camera distance,
+        // so at the near plane of 1 one board cell covers about one destination square.
+        float AspectR = ViewportSize.X / DestSquareSize / CameraDistance;
+        float AspectV = ViewportSize.Y / DestSquareSize / CameraDistance;
         ProjMatrix = Matrix.CreatePerspective(AspectR, AspectV, CameraNearClip, CameraFarClip);
 
         CreationWorldMatrix = Matrix.Identity;
@@ -395,8 +395,8 @@ public class Renderer
 
         // The table is indexed by [piece type, quarter turns, outline vertex]. Each shape is a
         // closed loop of 13 points, starting and ending at the same corner.
-        PieceData = new VertexPositionColor[5, 4, PieceVertexCount];
-        SuperNodeData = new VertexPositionColor[5];
+        PieceData = new VertexPositionColor[Logic.PieceCount, 4, PieceVertexCount];
+        SuperNodeData = new VertexPositionColor[NodeVertexCount];
 
         // L piece
         PieceData[0, 0, 0].Position = new Vector3(-.5f, -.5f, 0); // Center
@@ -481,7 +481,7 @@ public class Renderer
         SuperNodeData[4].Position = new Vector3(-.5f, -.5f, 0);
 
         // Rotate pieces
-        for (int Type = 0; Type < 5; Type++)
+        for (int Type = 0; Type < Logic.PieceCount; Type++)
         {
             for (int Rotation = 1; Rotation < 4; Rotation++)
             {
@@ -716,7 +716,7 @@ public class Renderer
         // tile and the bottom half (vOffset) is its glow version. State 3 gives U from 0.25 to
         // 0.333.
         float TileU = 1.0f / TileChartWidth;
-        float TileV = .5f;
+        float TileV = 1.0f / TileChartHeight;
 
         float X = 0;
         float Y = 0;
@@ -879,8 +879,8 @@ public class Renderer
 
     private void UpdatePalette(float CurrentTime)
     {
-        MakePaletteEntryPulse(11, CurrentTime);
-        MakePaletteEntryPulse(6, CurrentTime);
+        MakePaletteEntryPulse((int)Logic.EGridState.NODE_LIT, CurrentTime);
+        MakePaletteEntryPulse((int)Logic.EGridState.SUPER_NODE, CurrentTime);
         if (Logic.Winner != 0)
         {
             MakePaletteEntryPulse(Logic.Winner + Logic.PowerOffset, CurrentTime);
@@ -947,9 +947,8 @@ public class Renderer
                     float ColorMod = TrailColorMod * (1f - (float)v / (TrailVertexCount - 1));
                     float WhiteMod = TrailWhiteMod * (1f - (float)v / (TrailVertexCount - 1));
                     Vector3 vColor = Vector3.One;
-                    // Index 6 plus the player gives that player's glow entry, so this assumes
-                    // PowerOffset is 6 for this layout.
-                    Utilities.ColorToVec3(StaticPalette[6 + Logic.CurrentTurn], ref vColor);
+                    // PowerOffset plus the player gives that player's glow entry.
+                    Utilities.ColorToVec3(StaticPalette[Logic.PowerOffset + Logic.CurrentTurn], ref vColor);
                     vColor = vColor * ColorMod + Vector3.One * WhiteMod;
                     Utilities.Vec3ToColor(vColor, ref CursorData[t][v].Color);
                 }
@@ -980,8 +979,8 @@ public class Renderer
                     float WhiteMod = TrailWhiteMod * (1f - (float)v / (TrailVertexCount - 1));
                     Vector3 vColorLast = Vector3.One;
                     Vector3 vColorNext = Vector3.One;
-                    Utilities.ColorToVec3(StaticPalette[6 + LastPlayer], ref vColorLast);
-                    Utilities.ColorToVec3(StaticPalette[6 + Logic.CurrentTurn], ref vColorNext);
+                    Utilities.ColorToVec3(StaticPalette[Logic.PowerOffset + LastPlayer], ref vColorLast);
+                    Utilities.ColorToVec3(StaticPalette[Logic.PowerOffset + Logic.CurrentTurn], ref vColorNext);
                     vColorLast = vColorLast * ColorMod + Vector3.One * WhiteMod;
                     vColorNext = vColorNext * ColorMod + Vector3.One * WhiteMod;
                     vColorNext = (1 - Blend) * vColorLast + Blend * vColorNext;

@@ -344,7 +344,7 @@ namespace Connexus
             {
                 if (x + pieceX[i] < 0 || x + pieceX[i] >= stateGrid.GetLength(0) || y + pieceY[i] < 0 || y + pieceY[i] >= stateGrid.GetLength(1) )
                     return false;
-                else if (stateGrid[x + pieceX[i], y + pieceY[i]] != 0 && stateGrid[x + pieceX[i], y + pieceY[i]] != 12)
+                else if (stateGrid[x + pieceX[i], y + pieceY[i]] != 0 && stateGrid[x + pieceX[i], y + pieceY[i]] != (int)Logic.EGridState.HIGHLIGHT_OFFSET)
                     return false;
             }
             return true;
@@ -431,10 +431,10 @@ namespace Connexus
                                      int x, int y,
                                      ref int[] scores, ref int[] superNodeCounts)
         {
-            if (stateGrid[x, y] == 5 || stateGrid[x, y] == 11)
+            if (stateGrid[x, y] == (int)Logic.EGridState.NODE_DIM || stateGrid[x, y] == (int)Logic.EGridState.NODE_LIT)
                 return false;
 
-            stateGrid[x, y] = 5;
+            stateGrid[x, y] = (int)Logic.EGridState.NODE_DIM;
 
             bool[,] visited = new bool[logic.GridWidth, logic.GridHeight];
 
@@ -474,14 +474,14 @@ namespace Connexus
                                          ref int[,] powerGrid, ref int[,] stateGrid, ref bool[,] visited,
                                          int x, int y, int player, ref int score, ref int superNodeCount)
         {
-            if (stateGrid[x, y] == player || stateGrid[x, y] == 5)
+            if (stateGrid[x, y] == player || stateGrid[x, y] == (int)Logic.EGridState.NODE_DIM)
             {
                 stateGrid[x, y] += logic.PowerOffset;
                 powerGrid[x, y] |= (1 << player);
             }
-            if (stateGrid[x, y] == 11)
+            if (stateGrid[x, y] == (int)Logic.EGridState.NODE_LIT)
                 powerGrid[x, y] |= (1 << player); // DO NOT ALTER STATEGRID!
-            if (stateGrid[x, y] == 11)
+            if (stateGrid[x, y] == (int)Logic.EGridState.NODE_LIT)
                 ++score;
             // The cell and each neighbour are marked visited before recursing, so no cell is
             // entered twice in one pass. Cells that are not entered, or 6 cells that are cleared,
@@ -492,9 +492,9 @@ namespace Connexus
             {
                 visited[x - 1, y] = true;
                 if (stateGrid[x - 1, y] == player || stateGrid[x - 1, y] == player + logic.PowerOffset ||
-                    stateGrid[x - 1, y] == 5 || stateGrid[x - 1, y] == 11)
+                    stateGrid[x - 1, y] == (int)Logic.EGridState.NODE_DIM || stateGrid[x - 1, y] == (int)Logic.EGridState.NODE_LIT)
                     RecursePower(logic, ref powerGrid, ref stateGrid, ref visited, x - 1, y, player, ref score, ref superNodeCount);
-                else if (stateGrid[x - 1, y] == 6)
+                else if (stateGrid[x - 1, y] == (int)Logic.EGridState.SUPER_NODE)
                 {
                     ++superNodeCount;
                     stateGrid[x - 1, y] = 0;
@@ -504,9 +504,9 @@ namespace Connexus
             {
                 visited[x + 1, y] = true;
                 if (stateGrid[x + 1, y] == player || stateGrid[x + 1, y] == player + logic.PowerOffset ||
-                    stateGrid[x + 1, y] == 5 || stateGrid[x + 1, y] == 11)
+                    stateGrid[x + 1, y] == (int)Logic.EGridState.NODE_DIM || stateGrid[x + 1, y] == (int)Logic.EGridState.NODE_LIT)
                     RecursePower(logic, ref powerGrid, ref stateGrid, ref visited, x + 1, y, player, ref score, ref superNodeCount);
-                else if (stateGrid[x + 1, y] == 6)
+                else if (stateGrid[x + 1, y] == (int)Logic.EGridState.SUPER_NODE)
                 {
                     ++superNodeCount;
                     stateGrid[x + 1, y] = 0;
@@ -516,9 +516,9 @@ namespace Connexus
             {
                 visited[x, y - 1] = true;
                 if (stateGrid[x, y - 1] == player || stateGrid[x, y - 1] == player + logic.PowerOffset ||
-                    stateGrid[x, y - 1] == 5 || stateGrid[x, y - 1] == 11)
+                    stateGrid[x, y - 1] == (int)Logic.EGridState.NODE_DIM || stateGrid[x, y - 1] == (int)Logic.EGridState.NODE_LIT)
                     RecursePower(logic, ref powerGrid, ref stateGrid, ref visited, x, y - 1, player, ref score, ref superNodeCount);
-                else if (stateGrid[x, y - 1] == 6)
+                else if (stateGrid[x, y - 1] == (int)Logic.EGridState.SUPER_NODE)
                 {
                     ++superNodeCount;
                     stateGrid[x, y - 1] = 0;
@@ -528,9 +528,9 @@ namespace Connexus
             {
                 visited[x, y + 1] = true;
                 if (stateGrid[x, y + 1] == player || stateGrid[x, y + 1] == player + logic.PowerOffset ||
-                    stateGrid[x, y + 1] == 5 || stateGrid[x, y + 1] == 11)
+                    stateGrid[x, y + 1] == (int)Logic.EGridState.NODE_DIM || stateGrid[x, y + 1] == (int)Logic.EGridState.NODE_LIT)
                     RecursePower(logic, ref powerGrid, ref stateGrid, ref visited, x, y + 1, player, ref score, ref superNodeCount);
-                else if (stateGrid[x, y + 1] == 6)
+                else if (stateGrid[x, y + 1] == (int)Logic.EGridState.SUPER_NODE)
                 {
                     ++superNodeCount;
                     stateGrid[x, y + 1] = 0;
@@ -631,7 +631,7 @@ namespace Connexus
 
         public static bool IsNode(int[,] stateGrid, int x, int y)
         {
-            return stateGrid[x, y] == 5 || stateGrid[x, y] == 11;
+            return stateGrid[x, y] == (int)Logic.EGridState.NODE_DIM || stateGrid[x, y] == (int)Logic.EGridState.NODE_LIT;
         }
 
         /// <summary>
@@ -641,8 +641,8 @@ namespace Connexus
         public static bool IsThisPlayerPiece(int[,] stateGrid, int x, int y, int player)
         {
             int state = stateGrid[x, y];
-            if (state >= 12)
-                state -= 12;
+            if (state >= (int)Logic.EGridState.HIGHLIGHT_OFFSET)
+                state -= (int)Logic.EGridState.HIGHLIGHT_OFFSET;
             return state == (int)Logic.EGridState.PLAYER1_DIM + player - 1 ||
                    state == (int)Logic.EGridState.PLAYER1_LIT + player - 1;
         }
@@ -650,8 +650,8 @@ namespace Connexus
         public static bool IsAnyPlayerPiece(int[,] stateGrid, int x, int y)
         {
             int state = stateGrid[x, y];
-            if (state >= 12)
-                state -= 12;
+            if (state >= (int)Logic.EGridState.HIGHLIGHT_OFFSET)
+                state -= (int)Logic.EGridState.HIGHLIGHT_OFFSET;
             // Values 1 to 4 are player pieces and 7 to 10 are their powered forms, after any
             // highlight of 12 is removed.
             return (state >= (int)Logic.EGridState.PLAYER1_DIM && state <= (int)Logic.EGridState.PLAYER4_DIM) || // has to be all pieces
