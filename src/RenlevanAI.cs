@@ -75,9 +75,6 @@ namespace Connexus
 
             //Get copies of the grids
             int[,] powerGrid = null, stateGrid = null;
-            // The argument order is swapped: powerGrid receives the state grid and stateGrid the
-            // power grid. The same swap in TestPossiblePlacements puts them back in their right
-            // roles.
             GetGridCopies(logic, ref powerGrid, ref stateGrid);
 
             // Run the search algorithm to determine its BEST possible placement.
@@ -135,7 +132,7 @@ namespace Connexus
                     int[] myPieceX = null, myPieceY = null;
                     
                     // Refresh
-                    GetGridCopies(logic, ref myStateGrid, ref myPowerGrid);
+                    GetGridCopies(logic, ref myPowerGrid, ref myStateGrid);
                     Utilities.GetPieceCopy(logic, ref myPieceX, ref myPieceY);
 
                     // Counter-clockwise turns replay the orientation recorded for this result
@@ -144,10 +141,10 @@ namespace Connexus
                     {
                         Utilities.RotatePiece(true, ref myPieceX, ref myPieceY);
                     }
-                    Utilities.PlacePiece(logic, ref myStateGrid, ref myPowerGrid, testResult.x, testResult.y,
+                    Utilities.PlacePiece(logic, ref myPowerGrid, ref myStateGrid, testResult.x, testResult.y,
                         myPieceX, myPieceY, PlayerSlot, ref testResult.score);
 
-                    testResult.totalProximity = CalculateTotalProximity(logic, myStateGrid, myPowerGrid);
+                    testResult.totalProximity = CalculateTotalProximity(logic, myPowerGrid, myStateGrid);
                     // Strict < keeps the first tied result with the lowest proximity, starting
                     // from the one chosen above.
                     if (testResult.totalProximity < BestResult.totalProximity)
@@ -162,11 +159,11 @@ namespace Connexus
             // our best play doesn't give us a score.
             //In other words, we WANT to place a piece even if we get no score if it will
             //get us closer to powering a node
-            int[,] initPowerGrid = null, origStateGrid = null;
-            GetGridCopies(logic, ref origStateGrid, ref initPowerGrid);
+            int[,] origPowerGrid = null, origStateGrid = null;
+            GetGridCopies(logic, ref origPowerGrid, ref origStateGrid);
             // Baseline proximity before the move, used to decide whether the best move improves
             // anything.
-            int initProximity = CalculateTotalProximity(logic, logic.PowerGrid, initPowerGrid);
+            int initProximity = CalculateTotalProximity(logic, logic.PowerGrid, origStateGrid);
 
             //Pass if we cannot make a move that gets us points
             //or sets us up for them later.
@@ -290,7 +287,7 @@ namespace Connexus
                             {
                                 //Get copies of the grids to mess with freely
                                 int[,] myPowerGrid = null, myStateGrid = null;
-                                GetGridCopies(logic, ref myStateGrid, ref myPowerGrid);
+                                GetGridCopies(logic, ref myPowerGrid, ref myStateGrid);
 
                                 //Show the state of the grid WHILE being affected
                                 //Place where cursor is and add points
@@ -301,7 +298,7 @@ namespace Connexus
                                 result.totalProximity = 25000; // ASSUMED INFINITY
                                 // The placement runs on new copies, so the real grids are
                                 // untouched; only the score it produces is kept.
-                                Utilities.PlacePiece(logic, ref myStateGrid, ref myPowerGrid, curX, curY, pieceX, pieceY, PlayerSlot, ref result.score);
+                                Utilities.PlacePiece(logic, ref myPowerGrid, ref myStateGrid, curX, curY, pieceX, pieceY, PlayerSlot, ref result.score);
 
                                 //Link to array to check later
                                 ResultList.Add(result);
