@@ -122,9 +122,9 @@ namespace Connexus
             else if (GameState == EGameState.PLAYING)
             {
                 // Check for pause
-                bool dummy = false;
-                bool start = false, back = false, guide = false;
-                Utilities.CheckExtraButtons(0, out start, out back, out guide, out dummy, ref PreviousState);
+                bool rightBumper = false;
+                bool start = false, back = false, leftBumper = false;
+                Utilities.CheckExtraButtons(0, out start, out back, out leftBumper, out rightBumper, ref PreviousState);
 
                 if (start || back)
                 {

@@ -971,7 +971,7 @@ public class Renderer
                     // TransitionTrailDelay for the last one. At Percent 0.5 with the defaults, v =
                     // 0 gives 1 and v = 8 gives 0.
                     float Blend = Percent * ((TransitionDuration + TransitionTrailDelay) / TransitionDuration) - (float)v / (TrailVertexCount - 1) * (TransitionTrailDelay / TransitionDuration);
-                    Blend = (float)Math.Min(Math.Max(Blend, 0), 1);
+                    Blend = Math.Min(Math.Max(Blend, 0), 1);
 
                     CursorData[t][v].Position = (1 - Blend) * TClast + Blend * TCnext;
 
